@@ -38,6 +38,9 @@ internal sealed class AgenteEmExecucao : IDisposable {
         return saida.Trim();
     }
 
+    // A primeira janela que o xdotool encontra, esperando por ela até 20 s.
+    public string Janela(params string[] criterios) => Rodar("timeout", ["20", "xdotool", "search", "--sync", .. criterios]).Split('\n')[0];
+
     // Põe o certificado no armazenamento do utilizador e, se pedido, a sua chave privada.
     public void Guardar(X509Certificate2 cert, string loja = "My", bool comChave = true) {
         string arquivo = Path.Combine(Home, cert.Thumbprint);
