@@ -43,7 +43,7 @@ public class TestesDesktop {
         var cert = Certificado("Maria Assina", X509KeyUsageFlags.DigitalSignature);
         agente.Guardar(cert);
         var pedido = Task.Run(() => Pedir(HttpMethod.Post, "/assinar", "https://app.assinador.example", Assinatura(cert.Thumbprint, "AAAA")));
-        string dialogo = agente.Janela("--name", "confirmar assinatura$");
+        string dialogo = agente.Janela("--onlyvisible", "--name", "confirmar assinatura$");
         agente.Rodar("xdotool", "windowfocus", "--sync", dialogo, "key", "Return");
         var resposta = await pedido.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal(400, (int)resposta.StatusCode);
