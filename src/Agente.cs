@@ -216,7 +216,7 @@ internal static class Agente {
             } else if (p.Metodo == "GET" && p.Caminho == "/certificados") {
                 Responder(s, 200, origem, new Dictionary<string, object> { { "certificados", Certificados() } });
             } else if (p.Metodo == "POST" && p.Caminho == "/assinar") {
-                var entrada = Json().Deserialize<Dictionary<string, object>>(p.Corpo ?? "{}");
+                var entrada = Json().Deserialize<Dictionary<string, object>>(p.Corpo) ?? new Dictionary<string, object>();
                 Responder(s, 200, origem, Assinar(entrada, origem));
             } else {
                 Responder(s, 404, origem, Erro("Caminho desconhecido."));

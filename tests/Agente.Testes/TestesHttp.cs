@@ -60,11 +60,12 @@ public class TestesHttp {
     }
 
     [Fact]
-    public void Assinar_recusa_dados_vazios_id_desconhecido_e_carga_fora_de_base64() {
+    public void Assinar_recusa_corpo_vazio_dados_vazios_id_desconhecido_e_carga_fora_de_base64() {
         using var agente = new AgenteEmExecucao();
         var cert = Certificado("Maria Assina", X509KeyUsageFlags.DigitalSignature);
         agente.Guardar(cert);
         var casos = new[] {
+            ("", "Pedido de assinatura inválido."),
             (Assinatura(cert.Thumbprint), "Pedido de assinatura inválido."),
             (Assinatura("00FF", "AAAA"), "Certificado não encontrado. Confira se o token está conectado."),
             (Assinatura(cert.Thumbprint, "não é base64"), "Pedido de assinatura inválido.")
