@@ -124,13 +124,13 @@ internal static class Agente {
 
     private static Pedido Ler(Stream s) {
         var cab = new MemoryStream();
-        int b, rodando = 0;
+        int b, quebrasSeguidas = 0;
         // Ends the header once four CR/LF bytes arrive in a row, which is the blank line after the
         // headers; a lone "\n\n" does not count. The 16 KB cap makes the request fail instead of
         // growing without limit.
-        while (rodando < 4 && (b = s.ReadByte()) != -1) {
+        while (quebrasSeguidas < 4 && (b = s.ReadByte()) != -1) {
             cab.WriteByte((byte)b);
-            rodando = (b == '\r' || b == '\n') ? rodando + 1 : 0;
+            quebrasSeguidas = (b == '\r' || b == '\n') ? quebrasSeguidas + 1 : 0;
             if (cab.Length > 16384) return null;
         }
         string[] linhas = Encoding.ASCII.GetString(cab.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
@@ -138,8 +138,8 @@ internal static class Agente {
         if (partes.Length < 2) return null;
         var p = new Pedido { Metodo = partes[0], Caminho = partes[1].Split('?')[0] };
         for (int i = 1; i < linhas.Length; i++) {
-            int dois = linhas[i].IndexOf(':');
-            if (dois > 0) p.Cabecalhos[linhas[i].Substring(0, dois).Trim()] = linhas[i].Substring(dois + 1).Trim();
+            int doisPontos = linhas[i].IndexOf(':');
+            if (doisPontos > 0) p.Cabecalhos[linhas[i].Substring(0, doisPontos).Trim()] = linhas[i].Substring(doisPontos + 1).Trim();
         }
         string tam;
         int n = 0;
@@ -258,14 +258,14 @@ internal static class Agente {
         var lista = new List<object>();
         foreach (X509Certificate2 cert in Candidatos()) {
             var cadeia = new List<string>();
-            using (var capela = new X509Chain()) {
+            using (var corrente = new X509Chain()) {
                 // AllFlags and NoCheck make the chain build even for expired or untrusted
                 // certificates. The result is ignored and the elements are only collected. The
                 // leaf itself is left out of "cadeia".
-                capela.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                capela.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags;
-                capela.Build(cert);
-                foreach (X509ChainElement item in capela.ChainElements)
+                corrente.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                corrente.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags;
+                corrente.Build(cert);
+                foreach (X509ChainElement item in corrente.ChainElements)
                     if (item.Certificate.Thumbprint != cert.Thumbprint)
                         cadeia.Add(Convert.ToBase64String(item.Certificate.RawData));
             }
