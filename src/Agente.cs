@@ -60,8 +60,7 @@ internal static class Agente {
                     "FenbeRio A3", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            var ouv = new Thread(() => Atender(ouvinte)) { IsBackground = true };
-            ouv.Start();
+            new Thread(() => Atender(ouvinte)) { IsBackground = true }.Start();
 
             Application.EnableVisualStyles();
             MontarIcone();
@@ -157,8 +156,7 @@ internal static class Agente {
     }
 
     private static void Responder(Stream s, int status, string origem, object corpo) {
-        string json = corpo == null ? "" : Json().Serialize(corpo);
-        byte[] payload = Encoding.UTF8.GetBytes(json);
+        byte[] payload = Encoding.UTF8.GetBytes(corpo == null ? "" : Json().Serialize(corpo));
         var cab = new StringBuilder();
         cab.Append("HTTP/1.1 " + status + " " + (status == 200 ? "OK" : status == 204 ? "No Content" : "Erro") + "\r\n");
         if (origem != null) {
